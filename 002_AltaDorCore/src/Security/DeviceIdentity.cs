@@ -1,0 +1,3 @@
+namespace AltaDor.Core.Security;
+
+public sealed record DeviceIdentity(string DeviceKey, string InstallationId);
