@@ -45,7 +45,7 @@ public sealed class ApiClient : IDisposable
         ExecuteAsync(async (baseUri, ct) =>
         {
             using var response = await Mg02Transport.SendAsync(_httpClient, baseUri, HttpMethod.Get,
-                "content/campaigns/?platform=windows", serviceToken: null, body: null, ct);
+                "content/campaigns/?platform=windows", serviceToken: null, payload: null, ct);
             return await ReadResponseAsync<CommerceContentResponse>(response, ct);
         }, cancellationToken);
 

@@ -39,8 +39,8 @@ public sealed class UpdateService : IDisposable
                     baseUri,
                     HttpMethod.Get,
                     "client/update/windows/",
-                    path: null,
-                    content: null,
+                    serviceToken: null,
+                    payload: null,
                     endpointTimeout.Token);
                 if (!response.IsSuccessStatusCode && ApiFailoverPolicy.ShouldFailover(response.StatusCode))
                 {

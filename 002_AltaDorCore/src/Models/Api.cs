@@ -43,6 +43,11 @@ public sealed class ServerProfile
     public bool AllOperators { get; init; } = true;
     public List<long> OperatorIds { get; init; } = [];
     public List<string> OperatorKeys { get; init; } = [];
+    /// <summary>
+    /// GroupName trimmed, lower-case, spaces as '-': "General Fast" is "general-fast".
+    /// </summary>
+    public string CacheKey => GroupName.Trim().ToLowerInvariant().Replace(' ', '-');
+    public bool IsSmart => CacheKey.Contains("smart", StringComparison.Ordinal);
 }
 
 public sealed class ApiError
@@ -390,4 +395,30 @@ public sealed class UpdateInfo
         // still be empty when the payload has no installer at all.
         return new UpdateArchInfo { Url = Url, Sha256 = Sha256, Size = Size };
     }
+}
+
+public sealed class ActivationRequest
+{
+    [JsonPropertyName("code")]
+    public string Code { get; init; } = "";
+    [JsonPropertyName("device_key")]
+    public string DeviceKey { get; init; } = "";
+    [JsonPropertyName("installation_id")]
+    public string InstallationId { get; init; } = "";
+    [JsonPropertyName("device_name")]
+    public string DeviceName { get; init; } = "";
+}
+
+public sealed class ActivationResponse
+{
+    [JsonPropertyName("success")]
+    public bool Success { get; init; }
+    [JsonPropertyName("message")]
+    public string? Message { get; init; }
+    [JsonPropertyName("token")]
+    public string? Token { get; init; }
+    [JsonPropertyName("data")]
+    public AccountData? Data { get; init; }
+    [JsonPropertyName("error")]
+    public ApiError? Error { get; init; }
 }
