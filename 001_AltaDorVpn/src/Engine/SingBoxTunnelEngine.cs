@@ -6,6 +6,7 @@ using System.Net.NetworkInformation;
 using AltaDor.Vpn.Proxy;
 using AltaDor.Vpn.Connection;
 using AltaDor.Vpn.Runtime;
+using AltaDor.Vpn.Tun;
 using AltaDor.Vpn.Xray;
 using AltaDor.Vpn.Windows;
 
@@ -101,7 +102,7 @@ public sealed class SingBoxTunnelEngine : IBelroroVpnEngine, IAsyncDisposable
             if (!_singBox.IsRunning) throw new InvalidOperationException("سامانه ارتباط هنگام راه‌اندازی متوقف شد: " + LastLine(_singBox.RecentLog));
             // The adapter is matched by the app name or the sing-box description and must be Up,
             // not merely present.
-            var adapter = NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(n => n.OperationalStatus == OperationalStatus.Up && (n.Name.Contains("AltaDor", StringComparison.OrdinalIgnoreCase) || n.Description.Contains("sing-box", StringComparison.OrdinalIgnoreCase)));
+            var adapter = NativeTunWindowsManager.FindOperationalAdapter();
             if (adapter is not null) { Append("رابط ارتباط آماده شد: " + adapter.Name); return; }
             await Task.Delay(200, token);
         }
