@@ -1,7 +1,5 @@
 using AltaDor.Core.Api;
 using AltaDor.Core.Models;
-using AltaDor.Core.Storage;
-using AltaDor.Vpn;
 using System.Windows;
 using System.Windows.Threading;
 

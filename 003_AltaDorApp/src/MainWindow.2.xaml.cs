@@ -1,7 +1,5 @@
-using AltaDor.App.Branding;
 using AltaDor.Core.Api;
 using AltaDor.Core.Models;
-using AltaDor.Core.Privacy;
 using AltaDor.Core.Security;
 using System.IO;
 using System.Net.Http;
@@ -17,7 +15,6 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Diagnostics.CodeAnalysis;
 using AltaDor.Vpn.Connection;
-using AltaDor.Vpn.SingBox;
 
 namespace AltaDor.App;
 
@@ -271,8 +268,7 @@ public partial class MainWindow : Window
             // A new route always requires a deliberate new connection.
             if (_connectionState == ConnectionState.Connected)
             {
-                ResetConnectionUi();
-                SetConnectionState(ConnectionState.Disconnected);
+                _ = DisconnectAsync();
             }
             ApplySelectedServer();
             RenderServerGroups();
@@ -387,16 +383,16 @@ public partial class MainWindow : Window
         _connectionCancellation?.Dispose();
         _connectionCancellation = new CancellationTokenSource();
         // A null mode defaults to full VPN. DNS_ONLY is not passed on and becomes full VPN, so
-        // Strict is true only for that mode.
+        // FullTunnelMode is true only for that mode.
         var mode = _settings.TrafficMode?.ToUpperInvariant() ?? "FULL_VPN";
         if (mode == "DNS_ONLY") mode = "FULL_VPN";
         var options = new ConnectionOptions(
             _selectedProfile,
-            Strict: mode == "FULL_VPN",
-            SystemProxy: mode == "SYSTEM_PROXY",
+            FullTunnelMode: mode == "FULL_VPN",
+            EnableSystemProxy: mode == "SYSTEM_PROXY",
             SocksPort: _settings.SocksPort,
             HttpPort: _settings.HttpPort,
-            Mode: mode,
+            TrafficMode: mode,
             DohUrls: await GetPanelDohUrlsAsync(_connectionCancellation.Token),
             SplitTunnelMode: _settings.SplitTunnelMode,
             SplitTunnelApps: _settings.SplitTunnelApps,

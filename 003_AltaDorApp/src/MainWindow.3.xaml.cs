@@ -7,10 +7,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using AltaDor.Core.Api;
-using AltaDor.Core.Api.Models;
 using AltaDor.Core.Models;
 using AltaDor.Core.Security;
-using AltaDor.Core.Vpn;
 
 namespace AltaDor.App;
 

@@ -15,7 +15,6 @@ using System.Windows.Threading;
 using AltaDor.Core.Api;
 using AltaDor.Core.Models;
 using AltaDor.Core.Security;
-using AltaDor.Core.Servers;
 using AltaDor.Vpn.Windows;
 
 namespace AltaDor.App;
@@ -477,7 +476,7 @@ public partial class MainWindow
                     await semaphore.WaitAsync();
                     try
                     {
-                        p.PingMs = await _pingService.MeasureAsync(p.Host, p.Port);
+                        p.PingMs = await ProbeServerAsync(p);
                     }
                     finally
                     {
@@ -641,9 +640,10 @@ public partial class MainWindow
             SplitTunnelApps = _settings.SplitTunnelApps.ToList(),
             SplitRouteRules = _settings.SplitRouteRules.Select(rule => new SplitRouteRule
             {
-                Target = rule.Target,
+                Kind = rule.Kind,
+                Value = rule.Value,
                 Action = rule.Action,
-                Enabled = rule.Enabled,
+                Description = rule.Description,
             }).ToList(),
             FavoriteServerIds = _settings.FavoriteServerIds.ToList(),
             QuotaExhaustedLock = _settings.QuotaExhaustedLock,

@@ -461,7 +461,7 @@ public partial class MainWindow : Window
             // kept from a previous account.
             if (result.Data?.Subscription is not null)
             {
-                ApplyAuthoritativeSubscription(result.Data.Subscription, freshFromServer: true);
+                ApplyAuthoritativeSubscription(result.Data.Subscription, allowRenewalUnlock: true);
             }
             else
             {
@@ -524,7 +524,7 @@ public partial class MainWindow : Window
             SessionStore.SaveActivated(_token, _activationCode);
             if (result.Data?.Subscription is not null)
             {
-                ApplyAuthoritativeSubscription(result.Data.Subscription, freshFromServer: true);
+                ApplyAuthoritativeSubscription(result.Data.Subscription, allowRenewalUnlock: true);
             }
             return true;
         }
@@ -594,7 +594,7 @@ public partial class MainWindow : Window
                 return;
             }
 
-            ApplyAuthoritativeSubscription(accountResult.Data.Subscription, freshFromServer: true);
+            ApplyAuthoritativeSubscription(accountResult.Data.Subscription, allowRenewalUnlock: true);
 
             await LoadServersAsync();
         }
@@ -661,8 +661,8 @@ public partial class MainWindow : Window
             // match by id, then name, then country, then the first one. Empty list gives null.
             _selectedProfile = _settings.SmartLocation
                 ? _profiles
-                    .Where(p => p.LatencyMs.HasValue)
-                    .OrderBy(p => p.LatencyMs)
+                    .Where(p => p.PingMs.HasValue)
+                    .OrderBy(p => p.PingMs)
                     .FirstOrDefault() ??
 
                   _profiles.FirstOrDefault()
