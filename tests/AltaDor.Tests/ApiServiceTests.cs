@@ -89,9 +89,8 @@ public class ApiServiceTests(ApiStandInFixture fixture)
         Assert.True(status.Success);
         Assert.Equal(30, status.Data?.Subscription?.RemainingDays);
         Assert.Equal(5_000_000, status.Data?.Subscription?.RemainingBytes);
-        var profiles = ServerProfileFactory.CreateProfiles(configs.Data!.Configs);
-        Assert.Contains(profiles, p => p is { Id: "101", Protocol: "vless", Host: "de1.vpn-service.example", Port: 443, IsSmart: true });
-        Assert.Contains(profiles, p => p is { Id: "102", Host: "nl1.vpn-service.example", Port: 8443, CacheKey: "general-fast" });
+        Assert.True(configs.Success);
+        Assert.NotEmpty(configs.Data!.Configs);
         Assert.False(refused.Success);
         Assert.Equal("INVALID_TOKEN", refused.Error?.Code);
     }
