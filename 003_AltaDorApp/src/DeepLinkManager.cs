@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
 using System.Reflection;
@@ -11,14 +12,14 @@ public static class DeepLinkManager
 {
     public static event Action<string>? LinkReceived;
     private const string Scheme = "altador";
-    private const string PipeName = "AltaDorVpn.DeepLinkPipe";
-    private const string MutexName = @"Global\AltaDorVpn.SingleInstance";
+    private static readonly string PipeName = $"AltaDorVpn.DeepLinkPipe.{Process.GetCurrentProcess().SessionId}";
+    private const string MutexName = @"Local\AltaDorVpn.SingleInstance";
     private static Mutex? _instanceMutex;
 
     public static bool AcquireSingleInstance(string[] args)
     {
-        // Keep the mutex in a static field so it stays alive for the whole process; the Global
-        // prefix applies the check across all user sessions.
+        // Keep the mutex in a static field so it stays alive for the whole process; the Local
+        // prefix and the pipe name keep the check to this logon session, so each user can run one.
         _instanceMutex = new Mutex(true, MutexName, out var isFirstInstance);
         if (isFirstInstance)
         {

@@ -566,7 +566,7 @@ public partial class MainWindow : Window
 
     private Border BuildHistoryRow(ConnectionHistoryEntry entry)
     {
-        var localStart = entry.EndedAtUtc.ToLocalTime();
+        var localStart = entry.EndedAtUtc.AddSeconds(-entry.DurationSeconds).ToLocalTime();
         var duration = TimeSpan.FromSeconds(entry.DurationSeconds);
         // Durations of an hour or more show whole hours plus minutes. For example, 5400 seconds
         // shows "1h 30m". Shorter durations show minutes only, so 45 seconds shows "0m".

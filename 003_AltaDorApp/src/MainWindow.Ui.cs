@@ -337,6 +337,8 @@ public partial class MainWindow
         }
         catch (Exception ex)
         {
+            // A failed download unlocks the window, so the user can check again or leave.
+            SetForceUpdateUi(false);
             UpdateStatusText.Text = UserMessageSanitizer.Sanitize(ex.Message, GetString("App.UpdateDownloadFailed"));
         }
     }

@@ -87,17 +87,21 @@ public class ConnectionServiceTests
     }
 
     [Fact]
-    public async Task EngineExitWhileConnectedPublishesErrorWithItsLastLogLine()
+    public async Task EngineExitWhileConnectedRestartsItWithItsLastLogLineAsTheReason()
     {
         var (service, engine, statuses) = Create();
         await using var _ = service;
         await service.ConnectAsync(Options());
         engine.RecentLog = "starting\nfailed to dial server\n";
+        statuses.Clear();
 
         engine.Die(raise: true, code: 1);
+        for (var i = 0; i < 50 && !statuses.Any(s => s.State == VpnConnectionState.Connected); i++)
+            await Task.Delay(100);
 
-        Assert.Equal(VpnConnectionState.Error, service.State);
-        Assert.Equal("failed to dial server", statuses.Last().Message);
+        Assert.Equal([VpnConnectionState.Connecting, VpnConnectionState.Connected], States(statuses));
+        Assert.Equal("failed to dial server", statuses.First().Message);
+        Assert.Equal(2, engine.Starts);
     }
 
     [Fact]
@@ -292,5 +296,15 @@ public class EngineConfigTests
             """{"process_name":["browser.exe"],"action":"route","outbound":"xray-socks"}""",
         ], routed);
         Assert.Equal("direct", route.GetProperty("final").GetString());
+    }
+
+    [Fact]
+    public void SingBoxDohServerWithoutAPathUsesTheDefaultQueryPath()
+    {
+        var servers = JsonDocument.Parse(SingBoxTunConfigBuilder.Build(10808, ["https://127.0.0.1", "https://127.0.0.1:8443/resolve"], false))
+            .RootElement.GetProperty("dns").GetProperty("servers");
+
+        Assert.Equal("/dns-query", servers[1].GetProperty("path").GetString());
+        Assert.Equal("/resolve", servers[2].GetProperty("path").GetString());
     }
 }

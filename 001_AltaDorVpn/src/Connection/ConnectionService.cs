@@ -37,11 +37,15 @@ public sealed class ConnectionService : IAsyncDisposable
         _engine.Exited += (_, code) =>
         {
             // Exits caused by our own stop, or arriving after a disconnect has begun, are not
-            // reported as errors.
+            // reported as errors; an exit while connected is recovered from, with the engine's
+            // last log line as the reason.
             if (_intentionalStop || State is VpnConnectionState.Disconnected or VpnConnectionState.Disconnecting) return;
             var details = LastNonEmptyLine(_engine.RecentLog);
-            Publish(VpnConnectionState.Error, "هسته اتصال متوقف شد",
-                string.IsNullOrWhiteSpace(details) ? $"ExitCode: {code}" : details);
+            if (string.IsNullOrWhiteSpace(details)) details = $"ExitCode: {code}";
+            if (State == VpnConnectionState.Connected)
+                _ = RecoverFromHealthFailureAsync(details);
+            else
+                Publish(VpnConnectionState.Error, "هسته اتصال متوقف شد", details);
         };
 
         _healthMonitor.HealthChanged += (_, health) =>

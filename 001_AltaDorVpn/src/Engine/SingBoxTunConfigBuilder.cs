@@ -232,7 +232,7 @@ public static class SingBoxTunConfigBuilder
                 ["tag"] = index == 0 ? "dns-primary" : $"dns-{index + 1}",
                 ["server"] = serverHost,
                 ["server_port"] = uri.IsDefaultPort ? 443 : uri.Port,
-                ["path"] = string.IsNullOrWhiteSpace(uri.PathAndQuery) ? "/dns-query" : uri.PathAndQuery,
+                ["path"] = string.IsNullOrWhiteSpace(uri.PathAndQuery) || uri.PathAndQuery == "/" ? "/dns-query" : uri.PathAndQuery,
                 ["tls"] = new JsonObject
                 {
                     ["enabled"] = true,

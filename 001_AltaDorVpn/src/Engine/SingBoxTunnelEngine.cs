@@ -313,7 +313,8 @@ public sealed class SingBoxTunnelEngine : IBelroroVpnEngine, IAsyncDisposable
                 var ip = (await client.GetStringAsync(endpoint, token)).Trim();
                 if (IPAddress.TryParse(ip, out _)) return ip;
             }
-            catch { }
+            // A cancelled attempt is passed on; any other failure tries the next endpoint.
+            catch when (!token.IsCancellationRequested) { }
         }
         return null;
     }

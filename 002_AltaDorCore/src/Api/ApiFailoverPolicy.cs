@@ -29,8 +29,11 @@ internal static class ApiFailoverPolicy
 
     /// <summary>
     /// OperationCanceledException is included because an HttpClient timeout surfaces that way;
-    /// callers must still check their own token to tell it apart.
+    /// callers must still check their own token to tell it apart. An HttpRequestException that
+    /// carries a status code fails over only for the statuses above.
     /// </summary>
     public static bool ShouldFailover(Exception exception) =>
-        exception is HttpRequestException or IOException or TimeoutException or OperationCanceledException;
+        exception is HttpRequestException { StatusCode: { } statusCode }
+            ? ShouldFailover(statusCode)
+            : exception is HttpRequestException or IOException or TimeoutException or OperationCanceledException;
 }

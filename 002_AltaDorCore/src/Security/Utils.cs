@@ -114,7 +114,7 @@ namespace AltaDor.Core.Security
 
             if (settings.HttpPort <= 0 || settings.HttpPort > ushort.MaxValue || settings.HttpPort == settings.SocksPort)
             {
-                settings.HttpPort = 10809;
+                settings.HttpPort = settings.SocksPort == 10809 ? 10808 : 10809;
             }
 
             settings.SelectedServerId ??= "";
@@ -176,7 +176,13 @@ namespace AltaDor.Core.Security
 
             lock (SyncRoot)
             {
+                // A history that cannot be read now is not overwritten with this entry alone.
                 var items = LoadUnsafe();
+                if (items is null)
+                {
+                    return;
+                }
+
                 items.Add(entry);
                 SaveUnsafe(FilterRecent(items));
             }
@@ -186,7 +192,7 @@ namespace AltaDor.Core.Security
         {
             lock (SyncRoot)
             {
-                var items = LoadUnsafe();
+                var items = LoadUnsafe() ?? new List<ConnectionHistoryEntry>();
                 var recent = FilterRecent(items);
                 if (recent.Count != items.Count)
                 {
@@ -222,7 +228,7 @@ namespace AltaDor.Core.Security
             return items.Where(e => e.EndedAtUtc >= cutoff).ToList();
         }
 
-        private static List<ConnectionHistoryEntry> LoadUnsafe()
+        private static List<ConnectionHistoryEntry>? LoadUnsafe()
         {
             try
             {
@@ -234,9 +240,14 @@ namespace AltaDor.Core.Security
                 var json = File.ReadAllText(FilePath);
                 return JsonSerializer.Deserialize<List<ConnectionHistoryEntry>>(json, JsonOptions) ?? new List<ConnectionHistoryEntry>();
             }
-            catch
+            catch (JsonException)
             {
                 return new List<ConnectionHistoryEntry>();
+            }
+            catch
+            {
+                // The file exists but cannot be read now, for example while it is locked.
+                return null;
             }
         }
 
