@@ -378,17 +378,17 @@ public partial class MainWindow : Window
 
             // Fresh copies are used because TryNormalizeRouteRule overwrites its arguments.
             // Reusing kind would let one line's detected kind leak into the next line.
-            var k = kind;
-            var v = value;
-            if (!TryNormalizeRouteRule(ref k, ref v))
+            var lineKind = kind;
+            var lineValue = value;
+            if (!TryNormalizeRouteRule(ref lineKind, ref lineValue))
             {
                 invalid.Add(line);
                 continue;
             }
 
             var duplicate = _settings.SplitRouteRules.FirstOrDefault(r =>
-                string.Equals(r.Kind, k, StringComparison.OrdinalIgnoreCase)
-                && string.Equals(r.Value, v, StringComparison.OrdinalIgnoreCase));
+                string.Equals(r.Kind, lineKind, StringComparison.OrdinalIgnoreCase)
+                && string.Equals(r.Value, lineValue, StringComparison.OrdinalIgnoreCase));
             // An existing identical kind/value pair is skipped silently. Its action and
             // description are not overwritten by this add.
             if (duplicate != null)
@@ -398,8 +398,8 @@ public partial class MainWindow : Window
 
             _settings.SplitRouteRules.Add(new SplitRouteRule
             {
-                Kind = k,
-                Value = v,
+                Kind = lineKind,
+                Value = lineValue,
                 Action = action,
                 Description = description
             });

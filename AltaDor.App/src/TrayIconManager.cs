@@ -26,7 +26,7 @@ public sealed class TrayIconManager : IDisposable
     /// <summary>
     /// A missing resource key falls back to the key itself, so an item never shows an empty label.
     /// </summary>
-    private static string T(string key) => Application.Current.TryFindResource(key)?.ToString() ?? key;
+    private static string GetString(string key) => Application.Current.TryFindResource(key)?.ToString() ?? key;
 
     public void RefreshMenu()
     {
@@ -34,12 +34,12 @@ public sealed class TrayIconManager : IDisposable
         // handle; calling this again after a language change picks up the new labels.
         _notifyIcon.ContextMenuStrip?.Dispose();
         var menu = new ContextMenuStrip();
-        menu.Items.Add(T("App.TrayShow"), null, (_, _) => ShowWindow());
+        menu.Items.Add(GetString("App.TrayShow"), null, (_, _) => ShowWindow());
         // Tray events arrive on the Windows Forms side; queuing through the window's dispatcher
         // runs the action on the WPF UI thread without blocking the menu.
-        menu.Items.Add(T("App.TrayToggle"), null, (_, _) => _window.Dispatcher.BeginInvoke(new Action(_window.ToggleConnectionFromTray)));
+        menu.Items.Add(GetString("App.TrayToggle"), null, (_, _) => _window.Dispatcher.BeginInvoke(new Action(_window.ToggleConnectionFromTray)));
         menu.Items.Add(new ToolStripSeparator());
-        menu.Items.Add(T("App.TrayExit"), null, (_, _) => _window.Dispatcher.BeginInvoke(new Action(_window.ExitApplication)));
+        menu.Items.Add(GetString("App.TrayExit"), null, (_, _) => _window.Dispatcher.BeginInvoke(new Action(_window.ExitApplication)));
         _notifyIcon.ContextMenuStrip = menu;
     }
 

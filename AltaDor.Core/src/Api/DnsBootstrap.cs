@@ -86,7 +86,7 @@ internal static class DnsBootstrap
             try
             {
                 var results = new List<IPAddress>();
-                // Asks for both A (1) and AAA (28) records from the same resolver before moving to
+                // Asks for both A (1) and AAAA (28) records from the same resolver before moving to
                 // the next one.
                 foreach (ushort type in new ushort[] { 1, 28 })
                 {
@@ -106,8 +106,8 @@ internal static class DnsBootstrap
                     {
                         throw new IOException("Unexpected DoH response content type");
                     }
-                    var response_bytes = await response.Content.ReadAsByteArrayAsync(ct);
-                    results.AddRange(Parse(response_bytes, type));
+                    var responseBytes = await response.Content.ReadAsByteArrayAsync(ct);
+                    results.AddRange(Parse(responseBytes, type));
                 }
                 // A resolver returning no addresses is treated like a failure, and the next
                 // resolver is tried.
@@ -192,7 +192,7 @@ internal static class DnsBootstrap
                 yield break;
             }
             var type = (data[offset] << 8) | data[offset + 1];
-            var dns_class = (data[offset + 2] << 8) | data[offset + 3];
+            var dnsClass = (data[offset + 2] << 8) | data[offset + 3];
             var length = (data[offset + 8] << 8) | data[offset + 9];
             offset += 10;
             if (offset + length > data.Length)
@@ -201,7 +201,7 @@ internal static class DnsBootstrap
             }
             // Keeps only records of the requested type in class IN with the matching address
             // length, 4 bytes for A and 16 for AAAA; CNAMEs and other records are skipped.
-            if (type == requested && dns_class == 1 && length == (type == 1 ? 4 : 16))
+            if (type == requested && dnsClass == 1 && length == (type == 1 ? 4 : 16))
             {
                 yield return new IPAddress(data.AsSpan(offset, length));
             }

@@ -283,16 +283,16 @@ public sealed class ConnectionService : IAsyncDisposable
         var ipconfig = await DiagnosticsCollector.RunCommandAsync("ipconfig", "/all", cancellationToken);
         var route = await DiagnosticsCollector.RunCommandAsync("route", "print -4", cancellationToken);
         var netstat = await DiagnosticsCollector.RunCommandAsync("netstat", "-ano -p tcp", cancellationToken);
-        var proxyPort = await DiagnosticsCollector.CheckTcpPortAsync(options.SocksPort, cancellationToken);
-        var httpPort = await DiagnosticsCollector.CheckTcpPortAsync(options.HttpPort, cancellationToken);
+        var socksPortOpen = await DiagnosticsCollector.CheckTcpPortAsync(options.SocksPort, cancellationToken);
+        var httpPortOpen = await DiagnosticsCollector.CheckTcpPortAsync(options.HttpPort, cancellationToken);
         var snapshot = new DiagnosticsSnapshot(
             DateTime.UtcNow,
             State.ToString(),
             _session?.Id.ToString(),
             _engine.IsRunning ? "RUNNING" : "STOPPED",
             _engine.Mode.ToString(),
-            proxyPort,
-            httpPort,
+            socksPortOpen,
+            httpPortOpen,
             XrayLog,
             TunLog,
             ipconfig,

@@ -249,13 +249,13 @@ public sealed class SingBoxTunnelEngine : IBelroroVpnEngine, IAsyncDisposable
             // length, which is read from offsets 8 and 9.
             if (!SkipDnsName(message, ref offset) || offset + 10 > message.Length) return null;
             int type = (message[offset] << 8) | message[offset + 1];
-            int@class = (message[offset + 2] << 8) | message[offset + 3];
+            int dnsClass = (message[offset + 2] << 8) | message[offset + 3];
             int dataLength = (message[offset + 8] << 8) | message[offset + 9];
             offset += 10;
             if (offset + dataLength > message.Length) return null;
             // Only a class-1, type-1 record with exactly four data bytes is taken as IPv4; other
             // records, such as aliases, are skipped by their stated length.
-            if (type == 1 && @class == 1 && dataLength == 4)
+            if (type == 1 && dnsClass == 1 && dataLength == 4)
                 return new IPAddress(message.AsSpan(offset, 4)).ToString();
             offset += dataLength;
         }
