@@ -59,7 +59,7 @@ public partial class MainWindow
             yield return host;
         }
 
-        yield return "https://updates.example/v2/ac/client/update/windows/";
+        yield return UpdateService.UpdateManifestUrl;
     }
 
     private string SanitizeVisibleLog(string? value)
@@ -269,8 +269,7 @@ public partial class MainWindow
     {
         try
         {
-            var info = await _updateService.CheckAsync();
-            _availableUpdate = info;
+            _availableUpdate = await _updateService.CheckAsync();
             // Set before the early return, so a non-mandatory result also clears the flag.
             _forceUpdateRequired = UpdateService.IsUpdateRequired(AppInfo.Version, _availableUpdate);
             if (!_forceUpdateRequired)
@@ -329,8 +328,7 @@ public partial class MainWindow
 
         try
         {
-            var file = await _updateService.DownloadInstallerAsync(_availableUpdate, progress);
-            _downloadedInstallerPath = file;
+            _downloadedInstallerPath = await _updateService.DownloadInstallerAsync(_availableUpdate, progress);
             UpdateStatusText.Text = GetString("App.ForceInstall");
             InstallUpdateButton.Visibility = Visibility.Visible;
             InstallUpdateButton.IsEnabled = true;
@@ -352,8 +350,7 @@ public partial class MainWindow
 
         try
         {
-            var info = await _updateService.CheckAsync();
-            _availableUpdate = info;
+            _availableUpdate = await _updateService.CheckAsync();
             LatestVersionText.Text = GetPublicVersion(_availableUpdate.Version);
             DisplayUpdateChanges(_availableUpdate);
 
@@ -406,8 +403,7 @@ public partial class MainWindow
 
         try
         {
-            var file = await _updateService.DownloadInstallerAsync(_availableUpdate, progress);
-            _downloadedInstallerPath = file;
+            _downloadedInstallerPath = await _updateService.DownloadInstallerAsync(_availableUpdate, progress);
             UpdateStatusText.Text = GetString("App.UpdateDownloaded");
             InstallUpdateButton.Visibility = Visibility.Visible;
         }

@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Http;
-using System.Text;
 using System.Threading;
 using System.Text.Json;
 using AltaDor.Core.Models;
@@ -60,8 +59,7 @@ public sealed class ApiClient : IDisposable
     /// </summary>
     public Task<TrafficReportResponse> ReportTrafficAsync(string token, TrafficReportRequest report, CancellationToken cancellationToken = default)
     {
-        var json = JsonSerializer.Serialize(report, _jsonOptions);
-        var bytes = Encoding.UTF8.GetBytes(json);
+        var bytes = JsonSerializer.SerializeToUtf8Bytes(report, _jsonOptions);
         return ExecuteSignedAsync<TrafficReportResponse>(HttpMethod.Post, "traffic/report/", token, bytes, cancellationToken);
     }
 

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Net;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text;
@@ -324,8 +325,8 @@ public sealed class UpdateService : IDisposable
                 url,
                 HttpCompletionOption.ResponseHeadersRead,
                 cancellationToken);
-            int status = (int)response.StatusCode;
-            if (status is 301 or 302 or 303 or 307 or 308)
+            if (response.StatusCode is HttpStatusCode.MovedPermanently or HttpStatusCode.Found or HttpStatusCode.SeeOther
+                or HttpStatusCode.TemporaryRedirect or HttpStatusCode.PermanentRedirect)
             {
                 Uri? redirected = response.Headers.Location;
                 response.Dispose();
@@ -395,9 +396,8 @@ public sealed class UpdateService : IDisposable
 
     public static bool IsUpdateRequired(string current, UpdateInfo info)
     {
-        bool newer = IsNewer(current, info.Version);
         return (!string.IsNullOrWhiteSpace(info.Minimum) && IsNewer(current, info.Minimum))
-               || (info.Mandatory && newer);
+               || (info.Mandatory && IsNewer(current, info.Version));
     }
 
     public static void RunInstallerAfterExit(string path, int processId)

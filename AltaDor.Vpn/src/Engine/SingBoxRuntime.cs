@@ -41,7 +41,7 @@ public static class SingBoxRuntime
         };
         http.DefaultRequestHeaders.UserAgent.ParseAdd(AppInfo.UserAgent);
 
-        const string releaseApiUrl = "https://api.github.com/repos/SagerNet/sing-box/releases/tags/v1.14.1";
+        const string releaseApiUrl = $"https://api.github.com/repos/SagerNet/sing-box/releases/tags/v{RequiredStableVersion}";
         string releaseJson = await http.GetStringAsync(releaseApiUrl, cancellationToken);
         string archTag = RuntimeInformation.ProcessArchitecture == Architecture.X86 ? "windows-386" : "windows-amd64";
 
